@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace OpticalPlugin.Data
 {
@@ -16,6 +17,7 @@ namespace OpticalPlugin.Data
         public List<string> Optometrists { get; set; } = new List<string>();
 
         /// <summary>List of external lab names shown in outsource dispatch ComboBox.</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> ExternalLabs { get; set; } = new List<string>
         {
             "In-House Workshop",
@@ -25,6 +27,7 @@ namespace OpticalPlugin.Data
         };
 
         /// <summary>List of available physical anti-reflective & lens treatment coatings.</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> LensCoatings { get; set; } = new List<string>
         {
             "Hard Coat",
@@ -35,6 +38,7 @@ namespace OpticalPlugin.Data
         };
 
         /// <summary>Configured presets for the Quick Package buttons in the Order dialog.</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<OpticalPackagePreset> Packages { get; set; } = new List<OpticalPackagePreset>
         {
             new OpticalPackagePreset { Name = "Single Vision + TR90 Frame", FrameCategory = "Eyeglass Frames", LensType = "Single Vision", PackagePrice = 1999.00m },

@@ -166,10 +166,9 @@ namespace OpticalPlugin.Data
 
             List<string> d = new List<string>();
             if (!string.IsNullOrWhiteSpace(rx.BinocularPd)) d.Add("PD: " + rx.BinocularPd.Trim() + "mm");
-            // A missing side prints as "-": RightPd "31" with a null LeftPd gives "R:31/L:-". A
-            // whitespace-only side trims to empty instead.
+            // A blank side prints as "-": RightPd "31" with a blank LeftPd gives "R:31/L:-".
             if (!string.IsNullOrWhiteSpace(rx.RightPd) || !string.IsNullOrWhiteSpace(rx.LeftPd))
-                d.Add("R:" + (rx.RightPd?.Trim() ?? "-") + "/L:" + (rx.LeftPd?.Trim() ?? "-"));
+                d.Add("R:" + (string.IsNullOrWhiteSpace(rx.RightPd) ? "-" : rx.RightPd.Trim()) + "/L:" + (string.IsNullOrWhiteSpace(rx.LeftPd) ? "-" : rx.LeftPd.Trim()));
             if (!string.IsNullOrWhiteSpace(rx.SegHeight)) d.Add("Seg: " + rx.SegHeight.Trim() + "mm");
             // Only the prism on the right distance reading is printed.
             if (!string.IsNullOrWhiteSpace(rx.OdDistance?.Prism)) d.Add("Prism: " + rx.OdDistance.Prism.Trim());

@@ -281,10 +281,10 @@ namespace OpticalPlugin.View
                     {
                         dynamic p = JsonConvert.DeserializeObject<dynamic>(fld10);
                         string patient = ((string)p.PatientName ?? string.Empty).Trim();
-                        // OptometristName takes precedence over DoctorName. An empty
-                        // OptometristName string is not null, so it does not fall back to
-                        // DoctorName.
-                        string optom = ((string)p.OptometristName ?? (string)p.DoctorName ?? string.Empty).Trim();
+                        // OptometristName takes precedence over DoctorName; a blank
+                        // OptometristName falls back to DoctorName.
+                        string optom = ((string)p.OptometristName ?? string.Empty).Trim();
+                        if (optom.Length == 0) optom = ((string)p.DoctorName ?? string.Empty).Trim();
                         if (!string.IsNullOrEmpty(patient) && !string.IsNullOrEmpty(optom))
                             return $"{patient} ({optom})";
                         if (!string.IsNullOrEmpty(patient)) return patient;
@@ -484,9 +484,10 @@ namespace OpticalPlugin.View
                 if (!string.IsNullOrWhiteSpace(fld10))
                 {
                     dynamic p = JsonConvert.DeserializeObject<dynamic>(fld10);
-                    // Uses the same OptometristName-then-DoctorName order as the patient column;
-                    // bad JSON leaves the name empty.
-                    optometristName = p?.OptometristName?.ToString() ?? p?.DoctorName?.ToString() ?? string.Empty;
+                    // Uses the same OptometristName-then-DoctorName order as the patient column,
+                    // a blank name falling back; bad JSON leaves the name empty.
+                    optometristName = p?.OptometristName?.ToString() ?? string.Empty;
+                    if (string.IsNullOrWhiteSpace(optometristName)) optometristName = p?.DoctorName?.ToString() ?? string.Empty;
                 }
             }
             catch { }
