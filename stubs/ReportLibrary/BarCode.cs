@@ -1,6 +1,7 @@
 /*
  * Stand-in for the commercial report library's QR symbology: the settings that the pairing
- * dialog sets on its barcode. XtraReport.ExportToImage reads them when it draws the code.
+ * dialog sets on its barcode. XtraReport.ExportToImage reads the error-correction level; QRCoder
+ * picks the byte mode and the version itself, as Byte and AutoVersion ask.
  */
 namespace DevExpress.XtraPrinting.BarCode
 {
