@@ -718,10 +718,11 @@ namespace OpticalPlugin.View
                     // so the saved row keeps its own default flag.
                     if (isDefault)
                     {
-                        // This statement has no Branch_Id condition, so it clears the default flag
-                        // on every live Brokerage row in the table.
+                        // Only the live rows of the active branch lose the flag, the same rows
+                        // that the list shows and that an insert joins.
                         cn.Execute(
-                            "UPDATE Brokerage SET is_default = 0 WHERE is_deleted = 0 OR is_deleted IS NULL;");
+                            "UPDATE Brokerage SET is_default = 0 WHERE Branch_Id = @BranchId AND (is_deleted = 0 OR is_deleted IS NULL);",
+                            new { BranchId = ResolveBranchId() });
                     }
 
                     if (isUpdate)
