@@ -280,6 +280,10 @@ namespace OpticalPlugin
         private System.Windows.Forms.NotifyIcon _notifyIcon;
         private System.Windows.Forms.ContextMenuStrip _contextMenu;
         private System.Threading.Thread _trayThread;
+        /// <summary>
+        /// The tray thread's Windows Forms context; Dispose hands its teardown to that thread.
+        /// </summary>
+        private System.Threading.SynchronizationContext _trayContext;
         private System.Drawing.Icon _currentCustomIcon;
         private bool _disposed;
         /// <summary>
@@ -332,6 +336,7 @@ namespace OpticalPlugin
                 // The menu and icon are created on the tray thread, which owns them and receives
                 // their click events.
                 _contextMenu = new System.Windows.Forms.ContextMenuStrip();
+                _trayContext = new System.Windows.Forms.WindowsFormsSynchronizationContext();
                 
                 // 1. Open Optical Configuration
                 _contextMenu.Items.Add("⚙ Optical Configuration", null, (s, e) => OpenConfigurationDashboard());
@@ -493,6 +498,12 @@ namespace OpticalPlugin
             // The flag makes repeated calls, such as from ProcessExit after an explicit Dispose,
             // do nothing.
             if (_disposed) return;
+            // The icon, the menu and the message loop belong to the tray thread, so a call from
+            // any other thread waits there for the teardown; ExitThread then ends that loop.
+            if (_trayContext != null && System.Threading.Thread.CurrentThread != _trayThread)
+            {
+                try { _trayContext.Send(_ => Dispose(), null); return; } catch { }
+            }
             _disposed = true;
 
             try
