@@ -161,8 +161,9 @@ namespace OpticalPlugin.View
 
                 // The barcode is hosted in a single detail band so ExportToImage can render it.
                 // The page is sized to the control and has zero margins, so the image holds only
-                // the code.
-                var report = new DevExpress.XtraReports.UI.XtraReport();
+                // the code. The report, with its band and barcode, is disposed when this block
+                // ends.
+                using var report = new DevExpress.XtraReports.UI.XtraReport();
                 report.Bands.Add(new DevExpress.XtraReports.UI.DetailBand());
                 report.Bands[0].Controls.Add(barCode);
                 report.PaperKind = DevExpress.Drawing.Printing.DXPaperKind.Custom;

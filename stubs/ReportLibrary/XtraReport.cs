@@ -39,7 +39,7 @@ namespace DevExpress.XtraReports.UI
     {
     }
 
-    public class XtraReport
+    public class XtraReport : System.ComponentModel.Component
     {
         public List<Band> Bands { get; } = new List<Band>();
         public DXPaperKind PaperKind { get; set; }
