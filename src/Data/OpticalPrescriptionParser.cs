@@ -222,8 +222,8 @@ namespace OpticalPlugin.Data
             if (rx == null) return string.Empty;
             StringBuilder sb = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(rx.PatientName)) sb.AppendLine("Patient: " + rx.PatientName.Trim() + " (" + rx.PatientRelation + ")");
-            sb.AppendLine("OD Dist: SPH " + FormatDiopter(rx.OdDistance?.Sph) + " CYL " + FormatDiopter(rx.OdDistance?.Cyl) + " AXIS " + (rx.OdDistance?.Axis ?? "-") + " VA " + (rx.OdDistance?.Va ?? "-"));
-            sb.AppendLine("OS Dist: SPH " + FormatDiopter(rx.OsDistance?.Sph) + " CYL " + FormatDiopter(rx.OsDistance?.Cyl) + " AXIS " + (rx.OsDistance?.Axis ?? "-") + " VA " + (rx.OsDistance?.Va ?? "-"));
+            sb.AppendLine("OD Dist: SPH " + FormatDiopter(rx.OdDistance?.Sph) + " CYL " + FormatDiopter(rx.OdDistance?.Cyl) + " AXIS " + (string.IsNullOrWhiteSpace(rx.OdDistance?.Axis) ? "-" : rx.OdDistance.Axis) + " VA " + (string.IsNullOrWhiteSpace(rx.OdDistance?.Va) ? "-" : rx.OdDistance.Va));
+            sb.AppendLine("OS Dist: SPH " + FormatDiopter(rx.OsDistance?.Sph) + " CYL " + FormatDiopter(rx.OsDistance?.Cyl) + " AXIS " + (string.IsNullOrWhiteSpace(rx.OsDistance?.Axis) ? "-" : rx.OsDistance.Axis) + " VA " + (string.IsNullOrWhiteSpace(rx.OsDistance?.Va) ? "-" : rx.OsDistance.Va));
             if (!string.IsNullOrWhiteSpace(rx.OdNear?.Add) || !string.IsNullOrWhiteSpace(rx.OsNear?.Add))
                 sb.AppendLine("ADD: OD " + FormatDiopter(rx.OdNear?.Add) + " / OS " + FormatDiopter(rx.OsNear?.Add));
             // Only binocular PD or right PD triggers this line, so a left PD on its own is not
