@@ -116,8 +116,8 @@ namespace OpticalPlugin.Data
             // Checks the step in hundredths: -1.50 gives 150 % 25 = 0 and passes, while 1.30 gives
             // 130 % 25 = 5 and fails. An out-of-range value can get both this error and the range
             // error.
-            decimal hundreds = Math.Abs(num * 100.0m) % 25.0m;
-            if (hundreds != 0.00m)
+            decimal stepRemainder = Math.Abs(num * 100.0m) % 25.0m;
+            if (stepRemainder != 0.00m)
             {
                 errors.Add(fieldName + " must be in 0.25 D steps.");
             }
@@ -164,36 +164,36 @@ namespace OpticalPlugin.Data
             // object.
             rx = rx ?? new OpticalPrescription();
 
-            List<string> d = new List<string>();
-            if (!string.IsNullOrWhiteSpace(rx.BinocularPd)) d.Add("PD: " + rx.BinocularPd.Trim() + "mm");
+            List<string> measurements = new List<string>();
+            if (!string.IsNullOrWhiteSpace(rx.BinocularPd)) measurements.Add("PD: " + rx.BinocularPd.Trim() + "mm");
             // A blank side prints as "-": RightPd "31" with a blank LeftPd gives "R:31/L:-".
             if (!string.IsNullOrWhiteSpace(rx.RightPd) || !string.IsNullOrWhiteSpace(rx.LeftPd))
-                d.Add("R:" + (string.IsNullOrWhiteSpace(rx.RightPd) ? "-" : rx.RightPd.Trim()) + "/L:" + (string.IsNullOrWhiteSpace(rx.LeftPd) ? "-" : rx.LeftPd.Trim()));
-            if (!string.IsNullOrWhiteSpace(rx.SegHeight)) d.Add("Seg: " + rx.SegHeight.Trim() + "mm");
+                measurements.Add("R:" + (string.IsNullOrWhiteSpace(rx.RightPd) ? "-" : rx.RightPd.Trim()) + "/L:" + (string.IsNullOrWhiteSpace(rx.LeftPd) ? "-" : rx.LeftPd.Trim()));
+            if (!string.IsNullOrWhiteSpace(rx.SegHeight)) measurements.Add("Seg: " + rx.SegHeight.Trim() + "mm");
             // Only the prism on the right distance reading is printed.
-            if (!string.IsNullOrWhiteSpace(rx.OdDistance?.Prism)) d.Add("Prism: " + rx.OdDistance.Prism.Trim());
+            if (!string.IsNullOrWhiteSpace(rx.OdDistance?.Prism)) measurements.Add("Prism: " + rx.OdDistance.Prism.Trim());
 
-            List<string> h = new List<string>();
-            if (!string.IsNullOrWhiteSpace(rx.PatientName)) h.Add("Patient: " + rx.PatientName.Trim() + (!string.IsNullOrWhiteSpace(rx.PatientRelation) ? " (" + rx.PatientRelation.Trim() + ")" : ""));
+            List<string> people = new List<string>();
+            if (!string.IsNullOrWhiteSpace(rx.PatientName)) people.Add("Patient: " + rx.PatientName.Trim() + (!string.IsNullOrWhiteSpace(rx.PatientRelation) ? " (" + rx.PatientRelation.Trim() + ")" : ""));
             // The optometrist name wins, and the doctor name appears only when the optometrist
             // name is blank.
-            if (!string.IsNullOrWhiteSpace(rx.OptometristName)) h.Add("Optom: " + rx.OptometristName.Trim());
-            else if (!string.IsNullOrWhiteSpace(rx.DoctorName)) h.Add("Dr: " + rx.DoctorName.Trim());
+            if (!string.IsNullOrWhiteSpace(rx.OptometristName)) people.Add("Optom: " + rx.OptometristName.Trim());
+            else if (!string.IsNullOrWhiteSpace(rx.DoctorName)) people.Add("Dr: " + rx.DoctorName.Trim());
 
-            List<string> i = new List<string>();
-            if (!string.IsNullOrWhiteSpace(jobNo)) i.Add("Job: " + jobNo);
-            if (!string.IsNullOrWhiteSpace(rx.DeliveryDate)) i.Add("Del: " + rx.DeliveryDate.Trim());
-            if (!string.IsNullOrWhiteSpace(rx.LensType)) i.Add(rx.LensType.Trim());
+            List<string> jobInfo = new List<string>();
+            if (!string.IsNullOrWhiteSpace(jobNo)) jobInfo.Add("Job: " + jobNo);
+            if (!string.IsNullOrWhiteSpace(rx.DeliveryDate)) jobInfo.Add("Del: " + rx.DeliveryDate.Trim());
+            if (!string.IsNullOrWhiteSpace(rx.LensType)) jobInfo.Add(rx.LensType.Trim());
 
-            List<string> x = new List<string>();
-            if (!string.IsNullOrWhiteSpace(rx.WarrantyValidUntil)) x.Add("Warranty: " + rx.WarrantyValidUntil.Trim());
-            if (!string.IsNullOrWhiteSpace(rx.PowerRecheckValidUntil)) x.Add("Recheck: " + rx.PowerRecheckValidUntil.Trim());
-            if (!string.IsNullOrWhiteSpace(rx.NextCheckupDate)) x.Add("Next Test: " + rx.NextCheckupDate.Trim());
+            List<string> followUps = new List<string>();
+            if (!string.IsNullOrWhiteSpace(rx.WarrantyValidUntil)) followUps.Add("Warranty: " + rx.WarrantyValidUntil.Trim());
+            if (!string.IsNullOrWhiteSpace(rx.PowerRecheckValidUntil)) followUps.Add("Recheck: " + rx.PowerRecheckValidUntil.Trim());
+            if (!string.IsNullOrWhiteSpace(rx.NextCheckupDate)) followUps.Add("Next Test: " + rx.NextCheckupDate.Trim());
 
-            List<string> fl = new List<string>();
-            if (rx.IsCustomerOwnFrame) fl.Add("Own Frame (Re-glaze)" + (!string.IsNullOrWhiteSpace(rx.OwnFrameDetails) ? ": " + rx.OwnFrameDetails.Trim() : ""));
-            if (rx.IsRedo) fl.Add("Redo/Remake" + (!string.IsNullOrWhiteSpace(rx.OriginalJobNo) ? " (Ref: " + rx.OriginalJobNo.Trim() + ")" : ""));
-            if (!string.IsNullOrWhiteSpace(rx.LabNotes)) fl.Add(rx.LabNotes.Trim());
+            List<string> flags = new List<string>();
+            if (rx.IsCustomerOwnFrame) flags.Add("Own Frame (Re-glaze)" + (!string.IsNullOrWhiteSpace(rx.OwnFrameDetails) ? ": " + rx.OwnFrameDetails.Trim() : ""));
+            if (rx.IsRedo) flags.Add("Redo/Remake" + (!string.IsNullOrWhiteSpace(rx.OriginalJobNo) ? " (Ref: " + rx.OriginalJobNo.Trim() + ")" : ""));
+            if (!string.IsNullOrWhiteSpace(rx.LabNotes)) flags.Add(rx.LabNotes.Trim());
 
             // fld5 falls back to "-" when empty, while fld6 to fld9 become empty strings. fld10
             // serializes rx as it stands, including any axis clearing done by Validate.
@@ -203,11 +203,11 @@ namespace OpticalPlugin.Data
                         ["fld2"] = FormatEyeString(rx.OsDistance, false),
                         ["fld3"] = FormatEyeString(rx.OdNear, true),
                         ["fld4"] = FormatEyeString(rx.OsNear, true),
-                        ["fld5"] = d.Count > 0 ? string.Join(" | ", d) : "-",
-                        ["fld6"] = string.Join(" | ", h),
-                        ["fld7"] = string.Join(" | ", i),
-                        ["fld8"] = string.Join(" | ", x),
-                        ["fld9"] = string.Join(" | ", fl),
+                        ["fld5"] = measurements.Count > 0 ? string.Join(" | ", measurements) : "-",
+                        ["fld6"] = string.Join(" | ", people),
+                        ["fld7"] = string.Join(" | ", jobInfo),
+                        ["fld8"] = string.Join(" | ", followUps),
+                        ["fld9"] = string.Join(" | ", flags),
                         ["fld10"] = JsonConvert.SerializeObject(rx)
                     };
         }
