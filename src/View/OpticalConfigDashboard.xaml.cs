@@ -183,7 +183,7 @@ namespace OpticalPlugin.View
             /// letter case, so only open jobs can be handed to billing.
             /// </summary>
             public System.Windows.Visibility BillButtonVisibility =>
-                (IsBilled || string.Equals(splFld2, "Cancelled", StringComparison.OrdinalIgnoreCase))
+                (IsBilled || string.Equals(splFld2, OpticalFieldMap.StatusCancelled, StringComparison.OrdinalIgnoreCase))
                     ? System.Windows.Visibility.Collapsed
                     : System.Windows.Visibility.Visible;
 
@@ -323,21 +323,21 @@ namespace OpticalPlugin.View
                           WHERE splFld1 = @Marker
                           ORDER BY bill_dt DESC, rowid DESC
                           LIMIT 500;",
-                        new { Marker = "OPTICAL" }).ToList();
+                        new { Marker = OpticalFieldMap.OpticalMarker }).ToList();
 
                     var today = DateTime.Today;
                     // Active means not billed and not Cancelled. The KPI counts are taken from the
                     // full query result, so the Show, Search and Today only controls do not change
                     // them.
                     var active = rows.Where(j => !j.IsBilled &&
-                        !string.Equals(j.splFld2, "Cancelled", StringComparison.OrdinalIgnoreCase)).ToList();
+                        !string.Equals(j.splFld2, OpticalFieldMap.StatusCancelled, StringComparison.OrdinalIgnoreCase)).ToList();
                     // A billed job counts for today when either its sales bill date or its
                     // estimation date is today.
                     var todayBilled = rows.Where(j => j.IsBilled &&
                         ((j.sales_bill_dt?.Date == today) || (j.bill_dt?.Date == today))).ToList();
 
                     TxtKpiActiveJobs.Text = active.Count.ToString();
-                    TxtKpiReady.Text = active.Count(j => string.Equals(j.splFld2, "ReadyForPickup", StringComparison.OrdinalIgnoreCase)).ToString();
+                    TxtKpiReady.Text = active.Count(j => string.Equals(j.splFld2, OpticalFieldMap.StatusReadyForPickup, StringComparison.OrdinalIgnoreCase)).ToString();
                     TxtKpiTodayBills.Text = todayBilled.Count.ToString();
                     TxtKpiTodayAmount.Text = todayBilled.Sum(j => j.net_amount).ToString("N2");
 
