@@ -214,18 +214,18 @@ namespace OpticalPlugin.View
                             string va = ((string)eye.Va ?? string.Empty).Trim();
                             va = !string.IsNullOrEmpty(va) && va != "-" ? va : null;
 
-                            var cloudTokens = new List<string>();
-                            if (sph != null) cloudTokens.Add($"SPH {sph}");
+                            var parts = new List<string>();
+                            if (sph != null) parts.Add($"SPH {sph}");
                             // Cylinder and axis are shown together, and an axis without a cylinder
                             // is still shown alone as AX. Example: Sph "-1.25", Cyl "-0.5", Axis
                             // "180" and Va "6/9" give "SPH -1.25 / CYL -0.50 × 180° / VA 6/9".
                             if (cyl != null)
-                                cloudTokens.Add(axis != null ? $"CYL {cyl} × {axis}" : $"CYL {cyl}");
+                                parts.Add(axis != null ? $"CYL {cyl} × {axis}" : $"CYL {cyl}");
                             else if (axis != null)
-                                cloudTokens.Add($"AX {axis}");
-                            if (va != null) cloudTokens.Add($"VA {va}");
+                                parts.Add($"AX {axis}");
+                            if (va != null) parts.Add($"VA {va}");
 
-                            return cloudTokens.Count > 0 ? string.Join(" / ", cloudTokens) : "—";
+                            return parts.Count > 0 ? string.Join(" / ", parts) : "—";
                         }
                     }
                     catch { /* invalid JSON — fall through to header strings */ }
@@ -556,10 +556,10 @@ namespace OpticalPlugin.View
                 var branchValue = instance?.GetType().GetProperty("BranchId")?.GetValue(instance);
                 if (branchValue != null)
                 {
-                    long b = Convert.ToInt64(branchValue);
+                    long branchId = Convert.ToInt64(branchValue);
                     // A zero or negative branch id is treated like a failure and also gives branch
                     // 1.
-                    if (b > 0) return b;
+                    if (branchId > 0) return branchId;
                 }
             }
             catch { /* fall through to legacy default */ }
