@@ -338,18 +338,18 @@ namespace OpticalPlugin
                 _contextMenu = new System.Windows.Forms.ContextMenuStrip();
                 _trayContext = new System.Windows.Forms.WindowsFormsSynchronizationContext();
                 
-                // 1. Open Optical Configuration
+                // Open Optical Configuration
                 _contextMenu.Items.Add("⚙ Optical Configuration", null, (s, e) => OpenConfigurationDashboard());
 
-                // 2. Connect POS Pairing
+                // Connect POS Pairing
                 _contextMenu.Items.Add("📱 Connect Optical POS (Show QR Code)", null, (s, e) => ShowPairingWindow());
 
-                // 3. Open User Manual
+                // Open User Manual
                 _contextMenu.Items.Add("📖 Open User Manual", null, (s, e) => OpenUserManual());
 
                 _contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
 
-                // 4. Refresh Dashboard
+                // Refresh Dashboard
                 _contextMenu.Items.Add("Refresh Dashboard", null, (s, e) => 
                 {
                     // Goes through the static service; nothing happens if no service has been
